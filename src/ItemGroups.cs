@@ -530,7 +530,7 @@ namespace SmartContainers
 
 		private static bool IsTrophie(ItemDrop.ItemData.ItemType a)
 		{
-			return a == ItemDrop.ItemData.ItemType.Trophie;
+			return a == ItemDrop.ItemData.ItemType.Trophy;
 		}
 
 		private static bool IsTool(ItemDrop.ItemData.ItemType a)
