@@ -136,9 +136,14 @@ namespace SmartContainers.Example
                 case "release": Input.ReleaseAll(); ZInput.ReleaseAll(); break;
                 case "move": Move(args[0]); break;
                 case "click": Click(string.Join(" ", args)); break;
-                case "type": Field(args[0]).text = line.Substring(line.IndexOf(args[0], line.IndexOf(' ')) + args[0].Length).Trim(); break;
+                case "type":
+                    (TMP_InputField typed, string text) = Field(string.Join(" ", args));
+                    typed.onSelect.Invoke(typed.text);
+                    typed.Select();
+                    typed.text = text;
+                    break;
                 case "submit":
-                    TMP_InputField field = Field(args[0]);
+                    TMP_InputField field = Field(string.Join(" ", args)).Item1;
                     field.onSubmit.Invoke(field.text);
                     field.Deselect();
                     break;
@@ -268,21 +273,31 @@ namespace SmartContainers.Example
             Button button = Screens().SelectMany(Visible)
                 .Select(t => t.GetComponent<Button>())
                 .Where(b => b && b.interactable)
-                .Where(b => Label(b) == label || Label(b).StartsWith(label + " (") || b.name == label)
-                .FirstOrDefault(b => parent == null || Ancestors(b.transform).Any(a => a.name == parent || Label(a) == parent));
+                .Where(b => Named(b, label))
+                .FirstOrDefault(b => parent == null || Ancestors(b.transform).Any(a => Named(a, parent)));
             if (!button) throw new ArgumentException("no button " + spec);
             button.onClick.Invoke();
         }
+
+        /// <summary>By its label, its label with a count after it, or its object's name.</summary>
+        static bool Named(Component c, string label) =>
+            Label(c) == label || Label(c).StartsWith(label + " (") || c.name == label;
 
         static IEnumerable<Transform> Ancestors(Transform t)
         {
             for (Transform a = t.parent; a != null; a = a.parent) yield return a;
         }
 
-        TMP_InputField Field(string placeholder) =>
-            Screens().SelectMany(Visible).Select(t => t.GetComponent<TMP_InputField>())
-                .FirstOrDefault(f => f && f.placeholder is TMP_Text p && p.text == placeholder)
-            ?? throw new ArgumentException("no field " + placeholder);
+        /// <summary>The visible field whose placeholder starts the text, and the rest of the text.</summary>
+        (TMP_InputField, string) Field(string spec)
+        {
+            foreach (TMP_InputField f in Screens().SelectMany(Visible).Select(t => t.GetComponent<TMP_InputField>()).Where(f => f))
+            {
+                string placeholder = ((TMP_Text)f.placeholder).text;
+                if (spec == placeholder || spec.StartsWith(placeholder + " ")) return (f, spec.Substring(placeholder.Length).Trim());
+            }
+            throw new ArgumentException("no field " + spec);
+        }
 
         void Set(string section, string key, string value)
         {
@@ -336,7 +351,7 @@ namespace SmartContainers.Example
                     else if (t.GetComponent<TMP_InputField>() is TMP_InputField f) Write("  {" + (f.text.Length > 0 ? f.text : ((TMP_Text)f.placeholder).text) + "}");
                     else if (t.GetComponent<TMP_Text>() is TMP_Text text && text.enabled && text.text.Length > 0
                         && !Ancestors(t).Any(a => a.GetComponent<Button>() || a.GetComponent<TMP_InputField>()))
-                        Write("  " + text.text);
+                        Write("  " + System.Text.RegularExpressions.Regex.Replace(text.text, "<[^>]*>", "").Replace("\n", " "));
                 }
             }
         }

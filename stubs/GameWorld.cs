@@ -299,6 +299,7 @@ public class UITooltip : MonoBehaviour
         m_showTimer -= Time.deltaTime;
         if (m_showTimer > 0f) return;
         m_tooltip = Instantiate(m_tooltipPrefab, transform.root());
+        m_tooltip.SetActive(true);
         TMP_Text[] texts = m_tooltip.GetComponentsInChildren<TMP_Text>();
         if (texts.Length > 0) texts[0].text = Localization.instance.Localize(m_topic);
         if (texts.Length > 1) texts[1].text = Localization.instance.Localize(m_text);
@@ -423,6 +424,12 @@ public class InventoryGui : MonoBehaviour
     void StackAll() => m_currentContainer.GetInventory().StackAll(Player.m_localPlayer.GetInventory(), true);
 
     public bool IsContainerOpen() => m_currentContainer != null;
+
+    /// <summary>Escape or the pad's back button closes the open container.</summary>
+    void Update()
+    {
+        if (IsContainerOpen() && (ZInput.GetKeyDown(KeyCode.Escape, false) || ZInput.GetButtonDown("JoyButtonB"))) Hide();
+    }
 
     /// <summary>Opens the container's window; the chest is in use while it is open.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -153,8 +153,7 @@ namespace UnityEngine
             foreach (Transform child in transform.children)
             {
                 GameObject childCopy = child.gameObject.CloneTree(map);
-                childCopy.transform.parent = copy.transform;
-                copy.transform.children.Add(childCopy.transform);
+                childCopy.transform.SetParent(copy.transform);
             }
             return copy;
         }
