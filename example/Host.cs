@@ -359,6 +359,9 @@ namespace SmartContainers.Example
         /// <summary>Unloads the plug-in and takes the world down, so the next host starts anew.</summary>
         public void Dispose()
         {
+            // The player leaves the chest first, so what the plug-in has open closes as in the game.
+            if (InventoryGui.instance) InventoryGui.instance.Hide();
+            Step();
             Unload();
             foreach (GameObject root in GameObject.Roots) Object.Destroy(root);
             Input.ReleaseAll();
