@@ -157,7 +157,8 @@ namespace SmartContainers.Tests
         [Fact]
         public void EditorPad_MovesFocusAndActsOnTheFocusedItem_WithItsTooltip()
         {
-            Run("chest A 3 0 Wood:5 FineWood:2 Stone:1", "open A", "click ☼",
+            // The ☼ button's own pad key opens the editor.
+            Run("chest A 3 0 Wood:5 FineWood:2 Stone:1", "open A", "press JoyLStick",
                 "press JoyButtonA", "press JoyTabRight", "press JoyDPadRight", "wait 0.1");
             Assert.DoesNotContain("In this group. Click to remove.", Show());
             Run("wait 0.2");
