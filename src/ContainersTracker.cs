@@ -46,7 +46,7 @@ namespace SmartContainers
 		public static List<Container> GetNearbyContainers(Vector3 position, bool includeUnsafe)
 		{
 			return containerList
-				.Where(c => c != null && c.m_nview != null && c.m_nview.IsValid())
+				.Where(IsLive)
 				.Where(c => Vector3.Distance(c.transform.position, position) <= Mod.range.Value)
 				.Where(c => includeUnsafe || Mod.unsafeTargetEnabled || IsReliableRoutingTarget(c))
 				.ToList();
@@ -60,7 +60,13 @@ namespace SmartContainers
 
 		public static void CleanupContainersList()
 		{
-			containerList.RemoveAll(c => c == null || c.m_nview == null || !c.m_nview.IsValid());
+			containerList.RemoveAll(c => !IsLive(c));
+		}
+
+		// Not destroyed, and its view still has a ZDO.
+		private static bool IsLive(Container c)
+		{
+			return c != null && c.m_nview != null && c.m_nview.IsValid();
 		}
 	}
 }
