@@ -182,7 +182,7 @@ namespace SmartContainers
         composerCancel = false;
         // Runs before the IsOpen check, so a cancel raised in the frame the screen closed is still
         // cleared.
-        if (editing) EndEdit(true);
+        if (editing) EndEdit(true, true);
       }
 
       if (!IsOpen) return;
@@ -1788,7 +1788,7 @@ namespace SmartContainers
       DisarmToken();
 
       // Leaving the tab mid-edit puts the saved state back on screen.
-      if (!on && editing) EndEdit(true);
+      if (!on && editing) EndEdit(true, true);
 
       rulesMode = on;
       CloseSearch();
@@ -2148,7 +2148,7 @@ namespace SmartContainers
         Button delete = GroupUi.Button(button.transform, "x", 0f, 0f, 22f, 22f, () =>
         {
           // An open edit ends first, without a rebuild, so the delete works on saved state.
-          if (editing) EndEdit(false);
+          if (editing) EndEdit(false, true);
           RuleSet live = FindRule(kind, id);
           if (live != null) DeleteToken(live);
         });
@@ -2251,9 +2251,13 @@ namespace SmartContainers
       editKindId = shownRule != null ? shownRule.Id : null;
     }
 
-    static void EndEdit(bool rebuild)
+    static void EndEdit(bool rebuild, bool cancel = false)
     {
       if (!editing) return;
+
+      // A cancel puts the token lists back as they were at the start of the edit, so the previewed
+      // token is not saved.
+      if (cancel) { ItemGroups.SetPrefixes(editPrefixes); ItemGroups.SetPostfixes(editPostfixes); IndexRules(); }
 
       // Order is ignored: the lists count as the same when they have the same size and every live
       // token is in the snapshot.

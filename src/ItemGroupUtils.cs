@@ -86,13 +86,13 @@ namespace SmartContainers
 				Mod.log.LogWarning("Unsupported item name " + name);
 			}
 
-			// Distinct runs on the raw names before shortening, so two raw names that shorten to
-			// the same value both stay in the list.
+			// Distinct runs after shortening, so two raw names that shorten to the same value
+			// stay in the list once.
 			return inventory.m_inventory
 					.Map(invi => invi.m_shared.m_name)
 					.Filter(a => IsItemSupported(a))
-					.Distinct()
 					.Map(a => a.SCName())
+					.Distinct()
 					.ToList();
 		}
 

@@ -339,6 +339,8 @@ namespace SmartContainers
                 unloadInFlight = 0;
                 return;
             }
+            // Queued puts are dropped first, so the slots freed below start no new put.
+            unloadQueue.Clear();
             foreach (PendingPut pending in
                 new List<PendingPut>(pendingById.Values))
             {
@@ -350,8 +352,6 @@ namespace SmartContainers
                 pendingById.Remove(pending.requestId);
                 FinishUnloadSlot(pending);
             }
-            // Queued puts are dropped.
-            unloadQueue.Clear();
             unloadInFlight = 0;
         }
 
@@ -370,7 +370,11 @@ namespace SmartContainers
                         OwnerPut.BeginRemotePut(job.fixedTarget, job.item,
                             job.inventory, job.fromUnload, job.batch))
                     {
-                        unloadInFlight++;
+                        // Only unload puts take a slot; FinishUnloadSlot frees no other.
+                        if (job.fromUnload)
+                        {
+                            unloadInFlight++;
+                        }
                     }
                     else
                     {

@@ -342,7 +342,7 @@ namespace SmartContainers
             {
                 return false;
             }
-            return InventoryGui.UseButtonHeld();
+            return true;
         }
     }
 }

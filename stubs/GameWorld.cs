@@ -452,9 +452,6 @@ public class InventoryGui : MonoBehaviour
         m_container.gameObject.SetActive(false);
         UITooltip.HideTooltip();
     }
-
-    /// <summary>True while the use button (keyboard or pad) is held.</summary>
-    public static bool UseButtonHeld() => ZInput.GetButton("Use") || ZInput.GetButton("JoyUse");
 }
 
 namespace GUIFramework

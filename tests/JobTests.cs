@@ -140,6 +140,13 @@ namespace SmartContainers.Tests
 
             Run("click hide/x", "click hide/x");
             Assert.Equal("seeds", Setting(Cfg, "posfixes"));
+
+            // A token left half typed is dropped, whether the tab changes or a delete is clicked.
+            Run("click Prefixes/+", "type Prefix hun", "click Groups", "click Patterns",
+                "click Postfixes/+", "type Postfix see", "click hunt/x", "click hunt/x");
+            Assert.DoesNotContain(",hun,", "," + Setting(Cfg, "prefixes") + ",");
+            Assert.DoesNotContain("hunt", Setting(Cfg, "prefixes"));
+            Assert.Equal("seeds", Setting(Cfg, "posfixes"));
         }
 
         [Fact]

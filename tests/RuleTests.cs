@@ -218,6 +218,26 @@ namespace SmartContainers.Tests
             Assert.Null(Bag.GetItemAt(0, 0));
         }
 
+        [Fact]
+        public void OwnerPut_APutHandedOnAfterARefusalDoesNotStallALaterUnload()
+        {
+            Run("peer Ann mod lag 0.2", "chest C 5 0 Stone:5", "owner C Ann", "chest B 4 0", "give Stone 7",
+                "open B", "hold LeftControl", "move Stone", "inuse C", "wait 0.6");
+            Assert.Equal(12, InChest("C", "Stone"));
+            Run("release", "set Unload enabled true", "give Stone 4", "click ↓↓↓", "wait 1");
+            Assert.Equal(16, InChest("C", "Stone"));
+            Assert.Equal(0, Count(Bag, "Stone"));
+        }
+
+        [Fact]
+        public void OwnerPut_LogoutRestoresThePutInFlight_AndStartsNoQueuedOne()
+        {
+            Run("set Unload enabled true", "peer Dan mod lag 5", "chest C 5 0 Stone:5 Flint:1", "owner C Dan", "inuse C", "chest B 4 0",
+                "give Stone 7", "give Flint 3", "open B", "click ↓↓↓", "event logout");
+            Assert.Equal(7, Count(Bag, "Stone"));
+            Assert.Equal(3, Count(Bag, "Flint"));
+        }
+
         // --- OwnershipHandoff ---
 
         [Fact]
@@ -230,6 +250,15 @@ namespace SmartContainers.Tests
             Assert.True(Host.Chest("A").IsOwner());
             Assert.Equal(20, Count(Bag, "Wood"));
             Assert.Equal(5, InChest("A", "Wood"));
+        }
+
+        [Fact]
+        public void Handoff_PassesTheGamesOwnStackReplyOn()
+        {
+            Run("peer Bob", "chest A 3 0 Wood:5", "owner A Bob", "give Wood 20");
+            Host.Chest("A").m_nview.InvokeRPC("RPC_RequestStack", 1L);
+            Run("wait 0.3");
+            Assert.Equal(25, InChest("A", "Wood"));
         }
 
         // --- GroupEditor ---
