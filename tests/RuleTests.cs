@@ -244,7 +244,7 @@ namespace SmartContainers.Tests
         public void Handoff_TimesOut_AndSwallowsTheLateGrant()
         {
             Run("peer Bob lag 2", "chest A 3 0 Wood:5", "owner A Bob", "chest B 4 0", "give Wood 20", "open B", "hold LeftControl", "move Wood",
-                "hold Use", "wait 3.6");
+                "wait 3.6");
             Assert.Equal(20, Count(Bag, "Wood"));
             Run("wait 1");
             Assert.True(Host.Chest("A").IsOwner());
