@@ -14,19 +14,19 @@ namespace SmartContainers
             public int Batch;
         }
 
-        private sealed class OnnershipReq
+        private sealed class OwnershipRequest
         {
             public Container Target;
             public Inventory From;
-            public readonly System.Collections.Generic.List<OwnershipHandoff.Entry> Items =
-                new System.Collections.Generic.List<OwnershipHandoff.Entry>();
+            public readonly List<Entry> Items =
+                new List<Entry>();
             public float Started;
             public bool Granted;
             public bool RequestSent;
             public bool PlayAudio;
         }
 
-        private static readonly Dictionary<Container, OnnershipReq> ChestOwnershipReqMap = new Dictionary<Container, OnnershipReq>();
+        private static readonly Dictionary<Container, OwnershipRequest> ChestOwnershipReqMap = new Dictionary<Container, OwnershipRequest>();
         private static readonly Dictionary<Container, float> DiscardRespForChestUntil = new Dictionary<Container, float>();
 
         private const float TimeoutSeconds = 3.5f;
@@ -39,7 +39,7 @@ namespace SmartContainers
                 return false;
             }
 
-            foreach (OwnershipHandoff.OnnershipReq req in ChestOwnershipReqMap.Values)
+            foreach (OwnershipRequest req in ChestOwnershipReqMap.Values)
             {
                 for (int index = 0; index < req.Items.Count; ++index)
                 {
@@ -71,7 +71,7 @@ namespace SmartContainers
             {
                 return false;
             }
-            if (OwnershipHandoff.Holds(item))
+            if (Holds(item))
             {
                 return true;
             }
@@ -79,16 +79,16 @@ namespace SmartContainers
             // Taking an old discard marker lets a reply that comes after this new request reach
             // it. If the send fails, the marker is put back so a late reply to the earlier request
             // is still swallowed.
-            bool discard = OwnershipHandoff.DiscardRespForChestUntil.Remove(target);
-            if (!OwnershipHandoff.ChestOwnershipReqMap.TryGetValue(target, out OwnershipHandoff.OnnershipReq req))
+            bool discard = DiscardRespForChestUntil.Remove(target);
+            if (!ChestOwnershipReqMap.TryGetValue(target, out OwnershipRequest req))
             {
-                req = new OwnershipHandoff.OnnershipReq
+                req = new OwnershipRequest
                 {
                     Target = target,
                     From = from,
                     Started = UnityEngine.Time.time,
                 };
-                OwnershipHandoff.ChestOwnershipReqMap[target] = req;
+                ChestOwnershipReqMap[target] = req;
             }
             // A chest has only one pending request, tied to the first source inventory. Items from
             // another inventory are refused and not queued, so one grant never moves items out of
@@ -98,7 +98,7 @@ namespace SmartContainers
                 return false;
             }
 
-            req.Items.Add(new OwnershipHandoff.Entry { Item = item, Batch = batch });
+            req.Items.Add(new Entry { Item = item, Batch = batch });
             RouteNotice.Pending(batch);
             if (playAudio)
             {
@@ -124,30 +124,30 @@ namespace SmartContainers
                 // Items already queued, possibly from earlier calls, are dropped from their
                 // batches along with this one, because no reply will come for a request that was
                 // never sent.
-                OwnershipHandoff.Release(req, false);
-                OwnershipHandoff.ChestOwnershipReqMap.Remove(target);
+                Release(req, false);
+                ChestOwnershipReqMap.Remove(target);
                 if (discard)
                 {
-                    OwnershipHandoff.DiscardRespForChestUntil[target] = UnityEngine.Time.time + OwnershipHandoff.StaleResponseSeconds;
+                    DiscardRespForChestUntil[target] = UnityEngine.Time.time + StaleResponseSeconds;
                 }
                 return false;
             }
         }
 
-        public static bool OnRPC_Stack_Resp(Container container, bool granted)
+        public static bool OnStackResponse(Container container, bool granted)
         {
             if (container == null)
             {
                 return false;
             }
-            if (!OwnershipHandoff.ChestOwnershipReqMap.TryGetValue(container, out OwnershipHandoff.OnnershipReq req))
+            if (!ChestOwnershipReqMap.TryGetValue(container, out OwnershipRequest req))
             {
                 // A reply with no pending request is swallowed only if the chest is marked for
                 // discard. Otherwise it goes on to the vanilla handler.
-                return OwnershipHandoff.DiscardRespForChestUntil.Remove(container);
+                return DiscardRespForChestUntil.Remove(container);
             }
 
-            OwnershipHandoff.DiscardRespForChestUntil.Remove(container);
+            DiscardRespForChestUntil.Remove(container);
             if (!granted)
             {
                 // On refusal, while the chest's peer shows the flag checked by
@@ -155,10 +155,10 @@ namespace SmartContainers
                 // queue. Items already gone from the source are dropped from their batch.
                 if (OwnerPut.PeerHasFlag(container) && req.From != null)
                 {
-                    System.Collections.Generic.List<OwnerPut.FixedPut> queue = new System.Collections.Generic.List<OwnerPut.FixedPut>();
+                    List<OwnerPut.FixedPut> queue = new List<OwnerPut.FixedPut>();
                     for (int index = 0; index < req.Items.Count; ++index)
                     {
-                        OwnershipHandoff.Entry entry = req.Items[index];
+                        Entry entry = req.Items[index];
                         if (entry.Item != null && req.From.ContainsItem(entry.Item))
                         {
                             queue.Add(new OwnerPut.FixedPut { Item = entry.Item, Batch = entry.Batch });
@@ -173,9 +173,9 @@ namespace SmartContainers
                 }
                 else
                 {
-                    OwnershipHandoff.Release(req, true);
+                    Release(req, true);
                 }
-                OwnershipHandoff.ChestOwnershipReqMap.Remove(container);
+                ChestOwnershipReqMap.Remove(container);
                 return true;
             }
 
@@ -189,25 +189,25 @@ namespace SmartContainers
         {
             // Expired discard markers are cleared first, so a chest can take a fresh reply again
             // once its window has passed.
-            OwnershipHandoff.ExpireStale();
-            if (OwnershipHandoff.ChestOwnershipReqMap.Count == 0)
+            ExpireStale();
+            if (ChestOwnershipReqMap.Count == 0)
             {
                 return;
             }
 
-            System.Collections.Generic.List<Container> done = null;
-            foreach (System.Collections.Generic.KeyValuePair<Container, OwnershipHandoff.OnnershipReq> pair in OwnershipHandoff.ChestOwnershipReqMap)
+            List<Container> done = null;
+            foreach (KeyValuePair<Container, OwnershipRequest> pair in ChestOwnershipReqMap)
             {
-                OwnershipHandoff.OnnershipReq req = pair.Value;
+                OwnershipRequest req = pair.Value;
                 Container target = req.Target;
                 // A destroyed or invalid chest releases its items as dropped rather than busy,
                 // since the chest can no longer take them.
                 if (target == null || target.m_nview == null || !target.m_nview.IsValid())
                 {
-                    OwnershipHandoff.Release(req, false);
+                    Release(req, false);
                     if (done == null)
                     {
-                        done = new System.Collections.Generic.List<Container>();
+                        done = new List<Container>();
                     }
                     done.Add(pair.Key);
                     continue;
@@ -238,20 +238,20 @@ namespace SmartContainers
                     req.Items.Clear();
                     // A duplicate or late reply for this finished request is swallowed for 4
                     // seconds rather than passed to the vanilla handler.
-                    OwnershipHandoff.DiscardRespForChestUntil[target] = UnityEngine.Time.time + OwnershipHandoff.StaleResponseSeconds;
+                    DiscardRespForChestUntil[target] = UnityEngine.Time.time + StaleResponseSeconds;
                     if (done == null)
                     {
-                        done = new System.Collections.Generic.List<Container>();
+                        done = new List<Container>();
                     }
                     done.Add(pair.Key);
                 }
-                else if (UnityEngine.Time.time - req.Started >= OwnershipHandoff.TimeoutSeconds)
+                else if (UnityEngine.Time.time - req.Started >= TimeoutSeconds)
                 {
-                    OwnershipHandoff.Release(req, false);
-                    OwnershipHandoff.DiscardRespForChestUntil[target] = UnityEngine.Time.time + OwnershipHandoff.StaleResponseSeconds;
+                    Release(req, false);
+                    DiscardRespForChestUntil[target] = UnityEngine.Time.time + StaleResponseSeconds;
                     if (done == null)
                     {
-                        done = new System.Collections.Generic.List<Container>();
+                        done = new List<Container>();
                     }
                     done.Add(pair.Key);
                 }
@@ -265,31 +265,31 @@ namespace SmartContainers
             // it throws.
             for (int index = 0; index < done.Count; ++index)
             {
-                OwnershipHandoff.ChestOwnershipReqMap.Remove(done[index]);
+                ChestOwnershipReqMap.Remove(done[index]);
             }
         }
 
         public static void Clear()
         {
-            OwnershipHandoff.ChestOwnershipReqMap.Clear();
-            OwnershipHandoff.DiscardRespForChestUntil.Clear();
+            ChestOwnershipReqMap.Clear();
+            DiscardRespForChestUntil.Clear();
             RouteNotice.Clear();
         }
 
         private static void ExpireStale()
         {
-            if (OwnershipHandoff.DiscardRespForChestUntil.Count == 0)
+            if (DiscardRespForChestUntil.Count == 0)
             {
                 return;
             }
-            System.Collections.Generic.List<Container> drop = null;
-            foreach (System.Collections.Generic.KeyValuePair<Container, float> pair in OwnershipHandoff.DiscardRespForChestUntil)
+            List<Container> drop = null;
+            foreach (KeyValuePair<Container, float> pair in DiscardRespForChestUntil)
             {
                 if (pair.Key == null || UnityEngine.Time.time >= pair.Value)
                 {
                     if (drop == null)
                     {
-                        drop = new System.Collections.Generic.List<Container>();
+                        drop = new List<Container>();
                     }
                     drop.Add(pair.Key);
                 }
@@ -300,7 +300,7 @@ namespace SmartContainers
             }
             for (int index = 0; index < drop.Count; ++index)
             {
-                OwnershipHandoff.DiscardRespForChestUntil.Remove(drop[index]);
+                DiscardRespForChestUntil.Remove(drop[index]);
             }
         }
 
@@ -308,7 +308,7 @@ namespace SmartContainers
         /// With busy true the items count as busy in their batch summary, and otherwise as dropped.
         /// Either way they stay in the source inventory.
         /// </summary>
-        private static void Release(OwnershipHandoff.OnnershipReq req, bool busy)
+        private static void Release(OwnershipRequest req, bool busy)
         {
             for (int index = 0; index < req.Items.Count; ++index)
             {
@@ -333,7 +333,7 @@ namespace SmartContainers
         {
             // Replies that belong to this class's requests are consumed here and never reach the
             // vanilla handler.
-            if (OwnershipHandoff.OnRPC_Stack_Resp(__instance, granted))
+            if (OwnershipHandoff.OnStackResponse(__instance, granted))
             {
                 return false;
             }
