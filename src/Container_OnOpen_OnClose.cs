@@ -29,10 +29,10 @@ namespace SmartContainers
 				return;
 			}
 
-			if (((Character)Player.m_localPlayer).IsTeleporting()) return;
+			if (Player.m_localPlayer.IsTeleporting()) return;
 
 			// Unloads the local player's inventory, whichever inventory the stack ran on.
-			UnloadItems.UnloadAllItems(((Humanoid)Player.m_localPlayer).GetInventory());
+			UnloadItems.UnloadAllItems(Player.m_localPlayer.GetInventory());
 		}
 	}
 }

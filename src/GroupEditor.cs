@@ -1941,7 +1941,7 @@ namespace SmartContainers
       if (!status) return;
       status.text = text;
       // Errors use the red tint, everything else the normal text colour.
-      status.color = error ? Error : (Color)GroupUi.TextColor;
+      status.color = error ? Error : GroupUi.TextColor;
     }
 
     static void ResetScroll(ScrollRect scroll)

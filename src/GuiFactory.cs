@@ -14,15 +14,14 @@ namespace SmartContainers {
         }
 
         public static Transform CreateButton(string btnObjName, string text, Transform parent, Vector2 size, Vector2 pos) {
-            RectTransform rectTransform = (RectTransform) parent.Find(btnObjName);
             // The clone keeps the take-all button's components, including its UIGamePad, which
             // InitJoyKey relies on.
             var transform = UnityEngine.Object.Instantiate(InventoryGui.instance.m_takeAllButton.transform, parent);
             transform.name = btnObjName;
-            var btn = (RectTransform) transform.transform;
+            var btn = (RectTransform) transform;
             btn.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, size.x);
             btn.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size.y);
-            var txt = (RectTransform) btn.transform.Find("Text");
+            var txt = (RectTransform) btn.Find("Text");
             txt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, size.x);
             txt.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size.y);
             txt.GetComponent<TextMeshProUGUI>().text = text;
@@ -38,11 +37,11 @@ namespace SmartContainers {
         /// </summary>
         public static void InitJoyKey(Transform btnComponent, string joyKeyCode, string tooltip) {
             UIGamePad joyButton = btnComponent.GetComponent<UIGamePad>();
-            Transform hintTransform = UnityEngine.Object.Instantiate(btnComponent.transform.Find("Text"), joyButton.transform);
+            Transform hintTransform = UnityEngine.Object.Instantiate(btnComponent.Find("Text"), joyButton.transform);
             TextMeshProUGUI textMeshProUGUI = hintTransform.GetComponent<TextMeshProUGUI>();
             textMeshProUGUI.text = tooltip;
             textMeshProUGUI.color = new Color(0.8f, 0.8f, 0.8f, 1f);
-            hintTransform.transform.position += new Vector3(0f, 13f, 0f);
+            hintTransform.position += new Vector3(0f, 13f, 0f);
             if (joyButton.m_hint != null) UnityEngine.Object.Destroy(joyButton.m_hint);
             hintTransform.gameObject.SetActive(false);
             joyButton.m_hint = hintTransform.gameObject;
@@ -51,12 +50,12 @@ namespace SmartContainers {
         }
 
         public static void RefreshJoyHint(Transform btn) {
-            // The bool casts use Unity's check, so destroyed objects count as missing.
-            if (!(bool)btn || ZInput.instance == null) return;
+            // Unity's bool check counts destroyed objects as missing.
+            if (!btn || ZInput.instance == null) return;
             UIGamePad joyButton = btn.GetComponent<UIGamePad>();
-            if (!(bool)joyButton || !(bool)joyButton.m_hint || string.IsNullOrEmpty(joyButton.m_zinputKey)) return;
+            if (!joyButton || !joyButton.m_hint || string.IsNullOrEmpty(joyButton.m_zinputKey)) return;
             TextMeshProUGUI hint = joyButton.m_hint.GetComponent<TextMeshProUGUI>();
-            if (!(bool)hint) return;
+            if (!hint) return;
             hint.enabled = true;
             // The hint shows whatever key is currently bound to the button's input name.
             hint.text = ZInput.instance.GetBoundKeyString(joyButton.m_zinputKey);

@@ -71,7 +71,7 @@ namespace SmartContainers
 			Player.m_localPlayer.Message(MessageHud.MessageType.Center, string.Format(uiMessage, count), 0, null, false);
 			if (Mod.effectFeedbackEnabled.Value)
 			{
-				Vector3 pos = InventoryGui.instance.m_currentContainer.gameObject.transform.position;
+				Vector3 pos = InventoryGui.instance.m_currentContainer.transform.position;
 				Player.m_localPlayer.m_skillLevelupEffects.Create(pos, Quaternion.identity, null, 1.0f, -1, default(ZDOID));
 			}
 		}

@@ -226,7 +226,7 @@ namespace SmartContainers
                 Mod.log.LogWarning("SC_Put send failed: " + e.Message);
                 pendingById.Remove(requestId);
                 RestoreToBag(pending);
-                OwnerPut.DebugCenter("SC restore (send): " + ItemLabel(pending));
+                DebugCenter("SC restore (send): " + ItemLabel(pending));
                 return false;
             }
             return true;
@@ -347,7 +347,7 @@ namespace SmartContainers
                 if (!pending.restored)
                 {
                     RestoreToBag(pending);
-                    OwnerPut.DebugCenter("SC restore (logout): " + ItemLabel(pending));
+                    DebugCenter("SC restore (logout): " + ItemLabel(pending));
                 }
                 pendingById.Remove(pending.requestId);
                 FinishUnloadSlot(pending);
@@ -367,7 +367,7 @@ namespace SmartContainers
                         job.inventory.ContainsItem(job.item) &&
                         !IsAwaitingLateOk(job.item) &&
                         PeerHasFlag(job.fixedTarget) &&
-                        OwnerPut.BeginRemotePut(job.fixedTarget, job.item,
+                        BeginRemotePut(job.fixedTarget, job.item,
                             job.inventory, job.fromUnload, job.batch))
                     {
                         // Only unload puts take a slot; FinishUnloadSlot frees no other.
@@ -414,7 +414,7 @@ namespace SmartContainers
                 }
                 if (targetZdo.GetInt("InUse", 0) == 1)
                 {
-                    if (PeerHasFlag(target) && OwnerPut.BeginRemotePut(target,
+                    if (PeerHasFlag(target) && BeginRemotePut(target,
                             job.item, job.inventory, true))
                     {
                         unloadInFlight++;
@@ -706,7 +706,7 @@ namespace SmartContainers
             {
                 if (ok)
                 {
-                    OwnerPut.DebugCenter("SC delayed_OK: " + ItemLabel(pending));
+                    DebugCenter("SC delayed_OK: " + ItemLabel(pending));
                     // Target saved the item after all: remove the restored copy
                     // instead. Only the exact restored instance, and only where
                     // it is demonstrably still there.
@@ -792,7 +792,7 @@ namespace SmartContainers
             RestoreToBag(pending);
             FinishUnloadSlot(pending);
             SettleNotice(pending, false);
-            OwnerPut.DebugCenter("SC restore (" + why + "): " + ItemLabel(pending));
+            DebugCenter("SC restore (" + why + "): " + ItemLabel(pending));
             if (!keepForLateOk)
             {
                 pendingById.Remove(pending.requestId);
@@ -852,7 +852,7 @@ namespace SmartContainers
                 return;
             }
             Inventory inventory = pending.fromInventory ??
-                ((Humanoid)Player.m_localPlayer)?.GetInventory();
+                Player.m_localPlayer?.GetInventory();
             if (inventory == null)
             {
                 DropAtPlayer(copy);
@@ -937,7 +937,7 @@ namespace SmartContainers
             // Restores go into the source inventory, so remove from there
             // first, then from the open container.
             Inventory holder = pending.fromInventory ??
-                ((Humanoid)Player.m_localPlayer)?.GetInventory();
+                Player.m_localPlayer?.GetInventory();
             if (holder != null && holder.ContainsItem(item))
             {
                 holder.RemoveItem(item, amount);
