@@ -175,7 +175,7 @@ namespace SmartContainers
 			if (string.IsNullOrEmpty(csv)) return set;
 			foreach (var id in csv.Split(','))
 			{
-				var norm = ItemDataMethods.SCName(id).Replace(" ", "");
+				var norm = id.SCName().Replace(" ", "");
 				if (norm.Length != 0) set.Add(norm);
 			}
 			return set;

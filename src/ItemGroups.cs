@@ -262,7 +262,7 @@ namespace SmartContainers
 				return false;
 			}
 
-			string shortItemName = ItemDataMethods.SCName(item.m_shared.m_name);
+			string shortItemName = item.SCName();
 			ItemDrop.ItemData.ItemType itemType = item.m_shared.m_itemType;
 			// Items typed None never match. Without this check, every untyped item would pull
 			// every other untyped item.
@@ -292,7 +292,7 @@ namespace SmartContainers
 				matched.Add(family);
 			}
 
-			string token = ItemDataMethods.ItemToken(rawName);
+			string token = rawName.ItemToken();
 			foreach (string fix in postfixItemGroups)
 			{
 				if (token.EndsWith(fix) && !matched.Contains(fix) && !matched.Contains("postfix:" + fix))
@@ -312,7 +312,7 @@ namespace SmartContainers
 
 		private static string PatternOwner(string rawName)
 		{
-			string token = ItemDataMethods.ItemToken(rawName);
+			string token = rawName.ItemToken();
 			string sc = token.Replace("_", "");
 			// The checks run in a fixed order and the first hit wins. For example, "fish_raw"
 			// becomes rawMeat before the skin or prefix tests run, and a berries name is never
@@ -421,13 +421,13 @@ namespace SmartContainers
 
 		private static bool TestItemNamePostfix(Container container, ItemDrop.ItemData item)
 		{
-			string name = ItemDataMethods.ItemToken(item.m_shared.m_name);
+			string name = item.m_shared.m_name.ItemToken();
 			string shortItemName = name.Replace("_", "");
 			foreach (string postfix in postfixItemGroups)
 			{
 				if (name.EndsWith(postfix) && HaveMatchingItem(container, (ItemDrop.ItemData other)
 						=> {
-							string n = ItemDataMethods.ItemToken(other.m_shared.m_name);
+							string n = other.m_shared.m_name.ItemToken();
 							// Names are compared with underscores removed, so two spellings that
 							// differ only by underscores count as the same item and do not match
 							// each other.
@@ -593,7 +593,7 @@ namespace SmartContainers
 			{
 				return null;
 			}
-			string token = ItemDataMethods.ItemToken(rawName);
+			string token = rawName.ItemToken();
 			return BestPrefix(token, token.Replace("_", "")) == "mead" ? "mead" : null;
 		}
 
@@ -660,7 +660,7 @@ namespace SmartContainers
 			{
 				return;
 			}
-			string token = ItemDataMethods.ItemToken(rawName);
+			string token = rawName.ItemToken();
 			foreach (string fix in postfixItemGroups)
 			{
 				if (token.EndsWith(fix))

@@ -88,7 +88,7 @@ namespace SmartContainers {
                 }
                 // In RPC mode a deposit may finish later. True is returned for Pending too, so the
                 // game's move is skipped while the item stays blocked in the bag.
-                if (ConcurrentChestModificationWorkaroundMethods.UsesRpc(Mod.concurrencyWorkaround.Value)) {
+                if (Mod.concurrencyWorkaround.Value.UsesRpc()) {
                     // The batch is closed right after the deposit, but it only announces once any
                     // pending handoff has settled.
                     int batch = RouteNotice.Open();
@@ -222,7 +222,7 @@ namespace SmartContainers {
             if (openedContainer == null) return null;
             // In block mode, a single other nearby chest marked InUse stops the whole
             // distribution.
-            if (ConcurrentChestModificationWorkaroundMethods.BlockIfAnyOtherOpened(Mod.concurrencyWorkaround.Value) &&
+            if (Mod.concurrencyWorkaround.Value.BlockIfAnyOtherOpened() &&
                 ContainersTracker.GetNearbyContainers(Player.m_localPlayer.transform.position, true).Any(c => openedContainer.GetHashCode() != c.GetHashCode() && c.m_nview.GetZDO().GetInt("InUse", 0) == 1)) {
                 Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Cant distribute items: other Player is using containers nearby.");
                 return null;
@@ -232,19 +232,19 @@ namespace SmartContainers {
                     // The opened chest is always kept so later checks can exclude it or allow it
                     // through allowCurrent.
                     if (openedContainer.GetHashCode() == c.GetHashCode()) return true; // the opened current chest always
-                    if (ConcurrentChestModificationWorkaroundMethods.Ignore(Mod.concurrencyWorkaround.Value)) return true; // collect every other one
+                    if (Mod.concurrencyWorkaround.Value.Ignore()) return true; // collect every other one
                     ZDO zdo = c.m_nview.GetZDO();
                     if (zdo == null) return false;
                     bool inUse = zdo.GetInt("InUse", 0) == 1;
                     // RPC mode needs a chest with an owner. A chest in use is only kept if its
                     // owner's peer carries the flag.
-                    if (ConcurrentChestModificationWorkaroundMethods.UsesRpc(Mod.concurrencyWorkaround.Value)) {
+                    if (Mod.concurrencyWorkaround.Value.UsesRpc()) {
                         if (zdo.GetOwner() == 0L) return false;
                         return !inUse || OwnerPut.PeerHasFlag(c);
                     }
                     // Any mode not handled above keeps nothing but the opened chest.
-                    return (ConcurrentChestModificationWorkaroundMethods.SkipOpenedOthers(Mod.concurrencyWorkaround.Value) ||
-                            ConcurrentChestModificationWorkaroundMethods.BlockIfAnyOtherOpened(Mod.concurrencyWorkaround.Value))
+                    return (Mod.concurrencyWorkaround.Value.SkipOpenedOthers() ||
+                            Mod.concurrencyWorkaround.Value.BlockIfAnyOtherOpened())
                            && !inUse; // only closed ones
                 })
                 .ToList();
@@ -254,7 +254,7 @@ namespace SmartContainers {
             if (target == null || target.GetInventory() == null) return false;
             // For chests owned by someone else in RPC mode, the same owner and InUse rules as the
             // candidate filter apply.
-            if (ConcurrentChestModificationWorkaroundMethods.UsesRpc(Mod.concurrencyWorkaround.Value) && !target.IsOwner()) {
+            if (Mod.concurrencyWorkaround.Value.UsesRpc() && !target.IsOwner()) {
                 ZDO zdo = target.m_nview != null ? target.m_nview.GetZDO() : null;
                 if (zdo == null || zdo.GetOwner() == 0L) return false;
                 if (zdo.GetInt("InUse", 0) == 1 && !OwnerPut.PeerHasFlag(target)) return false;
@@ -267,7 +267,7 @@ namespace SmartContainers {
         // True only in RPC mode, for an owned chest not held locally that is in use by a peer
         // without the flag.
         private static bool InUseWithoutMod(Container target) {
-            if (!ConcurrentChestModificationWorkaroundMethods.UsesRpc(Mod.concurrencyWorkaround.Value) || target == null || target.IsOwner()) return false;
+            if (!Mod.concurrencyWorkaround.Value.UsesRpc() || target == null || target.IsOwner()) return false;
             ZDO zdo = target.m_nview != null ? target.m_nview.GetZDO() : null;
             if (zdo == null || zdo.GetOwner() == 0L) return false;
             return zdo.GetInt("InUse", 0) == 1 && !OwnerPut.PeerHasFlag(target);
@@ -305,7 +305,7 @@ namespace SmartContainers {
         internal static bool AddItemToContainer(ItemDrop.ItemData item, Container targetContainer, bool allowCurrent = false) {
             if (targetContainer == null || item == null) return false;
             // In RPC mode only the owner writes to a chest's inventory directly.
-            if (ConcurrentChestModificationWorkaroundMethods.UsesRpc(Mod.concurrencyWorkaround.Value) && !targetContainer.IsOwner()) return false;
+            if (Mod.concurrencyWorkaround.Value.UsesRpc() && !targetContainer.IsOwner()) return false;
             // BLOCK currently opened container 
             //  - this rearrange is triggered by this 
             //  container's Inventory.MoveItemToThis() patch
@@ -314,7 +314,7 @@ namespace SmartContainers {
                 bool success = targetContainer.GetInventory().AddItem(item);
                 // Non-owners in RPC mode already returned above, so Save runs only outside RPC
                 // mode.
-                if (success && (!ConcurrentChestModificationWorkaroundMethods.UsesRpc(Mod.concurrencyWorkaround.Value) || !targetContainer.IsOwner())) targetContainer.Save();
+                if (success && (!Mod.concurrencyWorkaround.Value.UsesRpc() || !targetContainer.IsOwner())) targetContainer.Save();
                 return success;
             }
             return false;

@@ -162,7 +162,7 @@ namespace SmartContainers
         public static bool BeginRemotePut(Container target, ItemDrop.ItemData item,
             Inventory fromInventory, bool fromUnload = false, int noticeBatch = 0)
         {
-            if (!ConcurrentChestModificationWorkaroundMethods.UsesRpc(Mod.concurrencyWorkaround.Value))
+            if (!Mod.concurrencyWorkaround.Value.UsesRpc())
             {
                 return false;
             }

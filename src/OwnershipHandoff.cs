@@ -55,7 +55,7 @@ namespace SmartContainers
 
         public static bool Begin(Container target, ItemDrop.ItemData item, Inventory from, bool playAudio, int batch)
         {
-            if (!ConcurrentChestModificationWorkaroundMethods.UsesRpc(Mod.concurrencyWorkaround.Value))
+            if (!Mod.concurrencyWorkaround.Value.UsesRpc())
             {
                 return false;
             }

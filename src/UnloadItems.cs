@@ -111,7 +111,7 @@ namespace SmartContainers
                 }
 
                 // Only when a remote peer holds the chest do we take ownership.
-                if (ConcurrentChestModificationWorkaroundMethods.UsesRpc(Mod.concurrencyWorkaround.Value) && !container.IsOwner())
+                if (Mod.concurrencyWorkaround.Value.UsesRpc() && !container.IsOwner())
                 {
                     // A remote chest that is open elsewhere is not requested. Its items are queued
                     // through OwnerPut after the walk instead, and count as moved in the summary.
