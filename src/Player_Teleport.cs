@@ -6,7 +6,7 @@ namespace SmartContainers
 	// When a teleport starts, restores pending puts and clears ownership handoffs,
 	// once per teleport.
 	[HarmonyPatch(typeof(Player), "UpdateTeleport")]
-	public static class PlayerUpdateTeleport_Patch_Cleanup_Containers
+	public static class PlayerUpdateTeleport_RestorePending_Patch
 	{
 		public static void Prefix(float dt)
 		{
@@ -25,7 +25,7 @@ namespace SmartContainers
 
 	// When the teleport has finished, cleans up the tracked containers list.
 	[HarmonyPatch(typeof(Player), "UpdateTeleport")]
-	public static class PlayerUpdateTeleport_Postfix
+	public static class PlayerUpdateTeleport_CleanupContainers_Patch
 	{
 		public static void Postfix(float dt)
 		{

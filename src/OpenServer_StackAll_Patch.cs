@@ -14,7 +14,7 @@ namespace SmartContainers
 
 	// After a stack-all, unloads the player's inventory into containers.
 	[HarmonyPatch(typeof(Inventory), "StackAll")]
-	static class Container_OnStackAll_Patch
+	static class Inventory_StackAll_Patch
 	{
 		static void Postfix(Inventory __instance, Inventory fromInventory, bool message)
 		{
