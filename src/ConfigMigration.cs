@@ -197,23 +197,23 @@ namespace SmartContainers
 			var baseSet = ParseIdSet(oldDefault);
 			var newDefaults = ParseIdSet(newDefault);
 
-			// Here added holds old defaults missing from stored, which the user removed. removed
-			// holds stored ids that are not old defaults, which the user added.
-			var added = new HashSet<string>(baseSet);
-			added.ExceptWith(stored);
-			var removed = new HashSet<string>(stored);
-			removed.ExceptWith(baseSet);
+			// userRemoved holds old defaults missing from stored; userAdded holds stored ids that
+			// are not old defaults.
+			var userRemoved = new HashSet<string>(baseSet);
+			userRemoved.ExceptWith(stored);
+			var userAdded = new HashSet<string>(stored);
+			userAdded.ExceptWith(baseSet);
 			if (dropAdded != null)
 			{
-				removed.RemoveWhere(id => dropAdded(id));
+				userAdded.RemoveWhere(id => dropAdded(id));
 			}
 
 			// Example: old defaults stone,flint,obsidian and stored stone,obsidian,marble (as
-			// normalised) give added {flint} and removed {marble}. The result is the new Rock list
-			// without flint, plus marble.
+			// normalised) give userRemoved {flint} and userAdded {marble}. The result is the new
+			// Rock list without flint, plus marble.
 			var result = new HashSet<string>(newDefaults);
-			result.ExceptWith(added);
-			result.UnionWith(removed);
+			result.ExceptWith(userRemoved);
+			result.UnionWith(userAdded);
 
 			// A list whose set is unchanged is neither logged nor rewritten. Output is sorted, so
 			// the same set always produces the same string.
@@ -244,9 +244,9 @@ namespace SmartContainers
 		{
 			// Checks run in order and the first match wins. The default lists take precedence over
 			// the name rules below.
-			if (defaultGroupByItem.TryGetValue(itemId, out var brace))
+			if (defaultGroupByItem.TryGetValue(itemId, out var defaultGroup))
 			{
-				return brace;
+				return defaultGroup;
 			}
 			// vineberry does not end in "berries", so it is matched by name.
 			if (itemId.EndsWith("berries") || itemId == "vineberry") return "berries";

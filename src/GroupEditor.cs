@@ -1479,10 +1479,10 @@ namespace SmartContainers
       bool removed = cell.Role == CellRole.Group && pulled.Contains(cell.Info.ScName);
       // Rule cards keep the idle fill; other cells are filled by how many groups own the item,
       // however the cell came to be.
-      Color naming = removed ? Pulled : cell.Role == CellRole.Rule ? Idle : MembershipFill(cell.Info.ScName);
+      Color fill = removed ? Pulled : cell.Role == CellRole.Rule ? Idle : MembershipFill(cell.Info.ScName);
       cell.Background.color = removed
         ? (engaged ? PulledHover : Pulled)
-        : (engaged ? Hover(naming) : naming);
+        : (engaged ? Hover(fill) : fill);
 
       if (cell.Icon) cell.Icon.color = removed ? new Color(0.55f, 0.55f, 0.55f, 0.4f) : Color.white;
 
@@ -3012,17 +3012,17 @@ namespace SmartContainers
       item.GetWorldCorners(cell);
       viewport.GetWorldCorners(frame);
 
-      float lift = viewport.lossyScale.y;
+      float scale = viewport.lossyScale.y;
       // Guards against a zero scale, which would divide by nothing below.
-      if (lift < 0.001f) lift = 1f;
+      if (scale < 0.001f) scale = 1f;
 
       float range = content - view;
       float position = scroll.verticalNormalizedPosition;
 
       // Distances are turned from world units into the viewport's own units before being compared
       // with the content size.
-      float above = (cell[1].y - frame[1].y) / lift;
-      float below = (cell[0].y - frame[0].y) / lift;
+      float above = (cell[1].y - frame[1].y) / scale;
+      float below = (cell[0].y - frame[0].y) / scale;
       // With 1 at the top, a cell 30 above the view in content 600 over a 200 view moves the
       // position up by 30 / 400 = 0.075.
       if (above > 1f) position += above / range;

@@ -6,21 +6,21 @@ using UnityEngine;
 namespace SmartContainers
 {
     /// <summary>
-    /// Blocks game input while the sort window is open. ZInput.GetKey and ZInput.GetButton
+    /// Blocks game input while the group editor is open. ZInput.GetKey and ZInput.GetButton
     /// are postfixed and forced to false, so the game never sees the press.
     ///
-    /// Mouse button keys (323..329) pass through; those belong to the UI.
+    /// Mouse button keys (Mouse0..Mouse6) pass through; those belong to the UI.
     /// </summary>
     [HarmonyPatch]
     [HarmonyPriority(Priority.Last)]
     public static class GroupKeyPatch
     {
         /// <summary>
-        /// KeyCode range kept open to the UI; with these bounds, 323 through 329 inclusive pass
-        /// through unchanged.
+        /// KeyCode range kept open to the UI; Mouse0 through Mouse6 inclusive pass through
+        /// unchanged.
         /// </summary>
-        const int MouseLeft = 323;
-        const int MouseWheelDown = 329;
+        const KeyCode FirstMouseKey = KeyCode.Mouse0;
+        const KeyCode LastMouseKey = KeyCode.Mouse6;
 
         /// <summary>
         /// Only overloads taking (KeyCode, bool) are patched; a name with no such overload is
@@ -54,7 +54,7 @@ namespace SmartContainers
             }
             // Mouse keys keep their real result so clicks and the wheel still reach the window
             // while it is open.
-            if ((int)key >= MouseLeft && (int)key <= MouseWheelDown)
+            if (key >= FirstMouseKey && key <= LastMouseKey)
             {
                 return;
             }

@@ -80,7 +80,7 @@ namespace SmartContainers
 		{
 			// Unsupported names are only logged. Each occurrence is logged, with no
 			// de-duplication.
-			foreach (var name in inventory.m_inventory.Map(invi => invi.m_shared.m_name)
+			foreach (var name in inventory.m_inventory.Map(item => item.m_shared.m_name)
 					.Filter(a => !IsItemSupported(a)).ToList())
 			{
 				Mod.log.LogWarning("Unsupported item name " + name);
@@ -89,7 +89,7 @@ namespace SmartContainers
 			// Distinct runs after shortening, so two raw names that shorten to the same value
 			// stay in the list once.
 			return inventory.m_inventory
-					.Map(invi => invi.m_shared.m_name)
+					.Map(item => item.m_shared.m_name)
 					.Filter(a => IsItemSupported(a))
 					.Map(a => a.SCName())
 					.Distinct()

@@ -78,8 +78,8 @@ namespace SmartContainers
                 .Map(tuple => tuple.Item1)
                 .ToList();
 
-            // enqueued makes the loot sound play at most once per walk, on the first routed item.
-            bool enqueued = false;
+            // soundPlayed makes the loot sound play at most once per walk, on the first routed item.
+            bool soundPlayed = false;
             List<ItemDrop.ItemData> busy = new List<ItemDrop.ItemData>();
             // One routing summary for the whole walk.
             int batch = RouteNotice.Open();
@@ -91,10 +91,10 @@ namespace SmartContainers
                 {
                     playerInv.RemoveItem(item);
                     RouteNotice.Moved(batch);
-                    if (!enqueued)
+                    if (!soundPlayed)
                     {
                         Mod.PlayEffect(Mod.audioFeedbackEnabled.Value, "sfx_lootspawn", Player.m_localPlayer.GetCenterPoint());
-                        enqueued = true;
+                        soundPlayed = true;
                     }
                     continue;
                 }
@@ -120,16 +120,15 @@ namespace SmartContainers
                         busy.Add(item);
                         RouteNotice.Moved(batch);
                     }
-                    else if (OwnershipHandoff.Begin(container, item, playerInv, false, batch) && !enqueued)
+                    else if (OwnershipHandoff.Begin(container, item, playerInv, false, batch) && !soundPlayed)
                     {
                         Mod.PlayEffect(Mod.audioFeedbackEnabled.Value, "sfx_lootspawn", Player.m_localPlayer.GetCenterPoint());
-                        enqueued = true;
+                        soundPlayed = true;
                     }
                     continue;
                 }
 
-                bool wasSuccessful = Inventory_Patch.AddItemToContainer(item, container, true);
-                if (!wasSuccessful) 
+                if (!Inventory_Patch.AddItemToContainer(item, container, true)) 
                 {
                     // A failed add leaves the item in the inventory and adds nothing to the batch.
                     continue;
@@ -137,10 +136,10 @@ namespace SmartContainers
                 playerInv.RemoveItem(item);
                 RouteNotice.Moved(batch);
                 Inventory_Patch.PlayRoutedFeedback(item, container, false);
-                if (!enqueued)
+                if (!soundPlayed)
                 {
                     Mod.PlayEffect(Mod.audioFeedbackEnabled.Value, "sfx_lootspawn", Player.m_localPlayer.GetCenterPoint());
-                    enqueued = true;
+                    soundPlayed = true;
                 }
             }
             // The batch closes before the busy items are enqueued. Those items were counted as
