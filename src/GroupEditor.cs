@@ -1717,9 +1717,8 @@ namespace SmartContainers
       List<string> names = new List<string>(hits.Count);
       foreach (string token in hits)
       {
-        // 7 and 8 are the lengths of "prefix:" and "postfix:".
-        string word = token.StartsWith("prefix:") ? token.Substring(7)
-          : token.StartsWith("postfix:") ? token.Substring(8) : token;
+        string word = token.StartsWith("prefix:") ? token.Substring("prefix:".Length)
+          : token.StartsWith("postfix:") ? token.Substring("postfix:".Length) : token;
         // A word matched by both a prefix and a postfix is listed once.
         if (!names.Contains(word)) names.Add(word);
       }

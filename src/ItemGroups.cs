@@ -586,8 +586,7 @@ namespace SmartContainers
 			string owner = PatternOwner(rawName);
 			if (owner != null && owner.StartsWith("prefix:"))
 			{
-				// Seven is the length of "prefix:".
-				return owner.Substring(7);
+				return owner.Substring("prefix:".Length);
 			}
 			if (owner != "drinks")
 			{
