@@ -1,12 +1,8 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Debug = System.Diagnostics.Debug;
 
 namespace SmartContainers {
     /// <summary>

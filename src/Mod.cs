@@ -1,5 +1,3 @@
-using System.IO;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -7,23 +5,7 @@ using HarmonyLib;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using BepInEx.Bootstrap;
-using GUIFramework;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
-using static BepInEx.Bootstrap.Chainloader;
-using static ItemDrop;
-using static Door;
-using static Character;
-using static Humanoid;
-using static Container;
-using static StatusEffect;
-using static SEMan;
-using static Smoke;
-using static PlayerProfile;
-using static Inventory;
-using static ZNetView;
 
 namespace SmartContainers {
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's world and screens (global namespace and GUIFramework, as in the game):
+// Stand-in for the game's world and screens (global namespace, as in the game):
 // containers with the game's ownership RPCs, the kinds of object that carry unsafe containers, the
 // player, the inventory screen with its container panel, input, tooltips, HUD, console and
 // localization. Plain behaviour that lets the plug-in run; no rendering.
@@ -10,10 +10,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class Door { }
-public class Smoke { }
-public class StatusEffect { }
-public class SEMan { }
 public class PlayerProfile
 {
     readonly long playerID;
@@ -452,12 +448,6 @@ public class InventoryGui : MonoBehaviour
         m_container.gameObject.SetActive(false);
         UITooltip.HideTooltip();
     }
-}
-
-namespace GUIFramework
-{
-    /// <summary>The game's own input field class.</summary>
-    public class GuiInputField : TMP_InputField { }
 }
 
 /// <summary>Stand-in for the drawers mod's API: the drawers placed in the world.</summary>
