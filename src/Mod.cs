@@ -379,9 +379,9 @@ namespace SmartContainers {
         {
             return ItemToken(itemName).Replace("_", "");
         }
-        public static string SCName(this ItemDrop.ItemData itemDrop)
+        public static string SCName(this ItemDrop.ItemData item)
         {
-            return SCName(itemDrop.m_shared.m_name);
+            return SCName(item.m_shared.m_name);
         }
     }
     internal static class EnumerableMethods
